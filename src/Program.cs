@@ -30,6 +30,7 @@ namespace tornevia
             {"publish_key","o","" , " Published Key" },
             {"txid","o","","parent transaction Id" },
             {"secret_key","m","", "Secret Key" },
+            {"url","o","https://api.payway.com.au/rest/v1/","Gateway URL" },
         };
 
         static Dictionary<string, string> c = null;
@@ -62,7 +63,7 @@ namespace tornevia
             {
                 // Card details go only to the token endpoint, signed with the publishable key. The
                 // transaction request then sends just the returned singleUseTokenId.
-                client = new RestClient("https://api.payway.com.au/rest/v1/single-use-tokens");
+                client = new RestClient(c["url"] + "single-use-tokens");
                 client.Timeout = -1;
                 request = new RestRequest(Method.POST);
                 // The header carries the base64 of the key alone.
@@ -96,10 +97,10 @@ namespace tornevia
             // type posts to the transactions collection.
             if (c["txtype"]=="void")
             {
-                client = new RestClient("https://api.payway.com.au/rest/v1/transactions/" + c["txid"] + "/void");
+                client = new RestClient(c["url"] + "transactions/" + c["txid"] + "/void");
             }
             else
-                client = new RestClient("https://api.payway.com.au/rest/v1/transactions");
+                client = new RestClient(c["url"] + "transactions");
 
             client.Timeout = -1;
             request = new RestRequest(Method.POST);
