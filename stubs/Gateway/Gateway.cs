@@ -54,7 +54,7 @@ namespace Stubs
             NameValueCollection form = HttpUtility.ParseQueryString(new StreamReader(context.Request.InputStream).ReadToEnd());
             string path = context.Request.Url.AbsolutePath.Substring("/rest/v1/".Length);
             string auth = context.Request.Headers["Authorization"];
-            Match isVoid = Regex.Match(path, @"^transactions/(\d+)/void$");
+            Match isVoid = Regex.Match(path, @"^transactions/(\d{1,18})/void$");
             object reply;
             if (auth != "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(path == "single-use-tokens" ? publishableKey : secretKey)))
                 reply = Status(context, 401, new { message = "Invalid API key" });
@@ -123,11 +123,12 @@ namespace Stubs
             long parentId;
             long.TryParse(form["parentTransactionId"], out parentId);
             Transaction parent = transactions.GetValueOrDefault(parentId);
-            NameValueCollection card = tokens.GetValueOrDefault(form["singleUseTokenId"] ?? "");
+            bool charge = type == "payment" || type == "preAuth";
+            NameValueCollection card = charge ? tokens.GetValueOrDefault(form["singleUseTokenId"] ?? "") : null;
             List<object> data = new List<object>();
             Check(data, form, "transactionType", new[] { "payment", "preAuth", "capture", "refund" }.Contains(type), "Invalid transaction type");
             Check(data, form, "principalAmount", amountOk, "Amount not above 0");
-            if (type == "payment" || type == "preAuth")
+            if (charge)
             {
                 Check(data, form, "singleUseTokenId", card != null, "Token unknown or used");
                 Check(data, form, "merchantId", !string.IsNullOrEmpty(form["merchantId"]), "Merchant missing");
@@ -145,7 +146,7 @@ namespace Stubs
             if (data.Count > 0) return Status(context, 422, new { data });
 
             Transaction transaction = new Transaction { transactionId = ++lastId, transactionType = type, principalAmount = amount, status = "approved", responseCode = "00", responseText = "Approved" };
-            if (card != null)
+            if (charge)
             {
                 tokens.Remove(form["singleUseTokenId"]);
                 DateTime expiry = new DateTime(2000 + int.Parse(card["expiryDateYear"]), int.Parse(card["expiryDateMonth"]), 1).AddMonths(1);
