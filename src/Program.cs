@@ -43,6 +43,7 @@ namespace tornevia
             if (c.ContainsKey("path")) path = c["path"];
             // Ensures a trailing separator so that file names can be appended.
             if (!path.EndsWith(@"\")) path += @"\";
+            c["output"] = Path.Combine(path.Replace('\\', Path.DirectorySeparatorChar), c["output"]);
 
             G Sat = new G("payway", "payway.txt", c["path"]);
 
@@ -77,7 +78,7 @@ namespace tornevia
                 request.AddParameter("cardholderName", c["card_name"]);
                 response = client.Execute(request);
                 Console.WriteLine(response.Content);
-                getToken = JsonConvert.DeserializeObject<GetToken>(response.Content);
+                getToken = ReadReply<GetToken>(response);
 
                 if (getToken.message != null)
                 {
@@ -132,7 +133,7 @@ namespace tornevia
 
             response = client.Execute(request);
             Console.WriteLine(response.Content);
-            Transactions validation = JsonConvert.DeserializeObject<Transactions>(response.Content);
+            Transactions validation = ReadReply<Transactions>(response);
             // ReportError exits the process with code -1, so the calling system always sees -1 on
             // error.
             if (validation.message != null)
@@ -160,6 +161,24 @@ namespace tornevia
         {
             var plainTextBytes = System.Text.Encoding.UTF8.GetBytes(plainText);
             return System.Convert.ToBase64String(plainTextBytes);
+        }
+
+        /// <summary>
+        /// Reads the gateway's JSON reply. A reply that is empty or not JSON, as when the gateway
+        /// can't be reached, is reported as an error.
+        /// </summary>
+        private static T ReadReply<T>(IRestResponse response)
+        {
+            try
+            {
+                T reply = JsonConvert.DeserializeObject<T>(response.Content);
+                if (reply != null) return reply;
+            }
+            catch (JsonException)
+            {
+            }
+            ReportError(0, response.ErrorMessage ?? response.StatusDescription);
+            return default;
         }
 
         /// <summary>

@@ -14,7 +14,7 @@ using Xunit;
 public class ProgramTests
 {
     static readonly string url = StartGateway();
-    string folder = Directory.CreateTempSubdirectory().FullName;
+    string folder = Directory.CreateTempSubdirectory().FullName, workingDirectory;
     int exitCode;
 
     static string StartGateway()
@@ -29,7 +29,7 @@ public class ProgramTests
 
     Dictionary<string, string> Run(params string[] args)
     {
-        ProcessStartInfo start = new ProcessStartInfo("dotnet") { WorkingDirectory = folder, RedirectStandardOutput = true };
+        ProcessStartInfo start = new ProcessStartInfo("dotnet") { WorkingDirectory = workingDirectory ?? folder, RedirectStandardOutput = true };
         start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "tornevia.dll"));
         args.ToList().ForEach(start.ArgumentList.Add);
         using (Process process = Process.Start(start))
@@ -61,9 +61,10 @@ public class ProgramTests
     }
 
     [Fact]
-    public void MissingSecretKeyIsLoggedAndReported()
+    public void MissingSecretKeyIsLoggedAndReportedInPath()
     {
-        Dictionary<string, string> output = Run("txtype=payment");
+        workingDirectory = Directory.CreateTempSubdirectory().FullName;
+        Dictionary<string, string> output = Run("txtype=payment", "path=" + folder);
         AssertError("3", "secret_key", output);
         Assert.Contains(output["Message"], File.ReadAllText(Path.Combine(folder, "payway.txt")));
     }
@@ -115,6 +116,8 @@ public class ProgramTests
         AssertError("0", "Invalid API key", Charge("payment", "publish_key=wrong"));
         AssertError("0", "Invalid card number", Charge("payment", "card=4564710000000005"));
         AssertError("0", "Invalid API key", Charge("payment", "secret_key=wrong"));
+        AssertError("0", "Connection refused", Gateway("txtype=void", "txid=1", "url=http://127.0.0.1:1/rest/v1/"));
+        AssertError("0", "Not Found", Gateway("txtype=void", "txid=1", url.Replace("rest", "none")));
         AssertError("0", "Amount is above what is left to refund", Gateway("txtype=refund", "txid=" + Charge("payment")["TxID"], "amount=10.01"));
     }
 }
