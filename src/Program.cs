@@ -45,12 +45,12 @@ namespace tornevia
             if (!path.EndsWith(@"\")) path += @"\";
             c["output"] = Path.Combine(path.Replace('\\', Path.DirectorySeparatorChar), c["output"]);
 
-            G Sat = new G("payway", "payway.txt", c["path"]);
+            G log = new G("payway", "payway.txt", c["path"]);
 
             // An error entry from parameter parsing is logged and reported with ErrorID 3.
             if (c.ContainsKey("error"))
             {
-                Sat.WriteLog(c["error"]);
+                log.WriteLog(c["error"]);
                 ReportError(3, c["error"]);
                 return 0;
             }
