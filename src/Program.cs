@@ -133,26 +133,26 @@ namespace tornevia
 
             response = client.Execute(request);
             Console.WriteLine(response.Content);
-            Transactions validation = ReadReply<Transactions>(response);
+            Transactions transaction = ReadReply<Transactions>(response);
             // ReportError exits the process with code -1, so the calling system always sees -1 on
             // error.
-            if (validation.message != null)
+            if (transaction.message != null)
             {
-                ReportError(0, validation.message);
+                ReportError(0, transaction.message);
                 return 0;
             }
-            if (validation.data != null)
+            if (transaction.data != null)
             {
-                ReportError(0, validation.data[0].message);
+                ReportError(0, transaction.data[0].message);
                 return -1;
             }
 
             // Overwrites the output file with four key=value lines for the calling system.
             StreamWriter output = new StreamWriter(c["output"], false);
-            output.WriteLine("Status=" + validation.status);
-            output.WriteLine("StatusID=" + validation.responseCode);
-            output.WriteLine("Message=" + validation.responseText);
-            output.WriteLine("TxID=" + validation.transactionId.ToString());
+            output.WriteLine("Status=" + transaction.status);
+            output.WriteLine("StatusID=" + transaction.responseCode);
+            output.WriteLine("Message=" + transaction.responseText);
+            output.WriteLine("TxID=" + transaction.transactionId.ToString());
             output.Close();
 
             return 0;
